@@ -180,4 +180,27 @@ namespace ProductSearchUpdater
             return 0;
         }
     }
+
+    internal static class Program
+    {
+        /// <summary>
+        /// Loads the config file named by the first argument. Returns 0 when it loads; otherwise
+        /// shows the error in a message box and returns 1.
+        /// </summary>
+        [STAThread]
+        private static int Main(string[] args)
+        {
+            string path = args.Length > 0 ? args[0] : null;
+            try
+            {
+                UpdateConfig.Load(path);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                return 1;
+            }
+        }
+    }
 }
